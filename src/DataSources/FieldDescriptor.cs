@@ -59,7 +59,7 @@ public class FieldDescriptor
         string nameResourceKey,
         Expression<Func<TRow, TValue>> selector,
         IReadOnlyCollection<FilterOperator> allowedOperators,
-        FieldFormat format,
+        FieldFormat format = FieldFormat.Text,
         FieldSensitivity sensitivity = FieldSensitivity.Normal,
         bool sortable = true,
         string hintResourceKey = null,

@@ -108,4 +108,31 @@ public class InventoryByWarehouseDataSource : IReportDataSource
     ];
 
     #endregion
+
+    #region Methods
+
+    public IQueryable CreateQuery(int storeId)
+    {
+        // Stock is not kept per store, so every store sees the same rows: one per inventory record
+        // of a non-deleted product, in SQL so filters, sorts and paging are pushed down.
+        return from inventory in _inventoryRepository.Table
+               join product in _productRepository.Table on inventory.ProductId equals product.Id
+               join warehouse in _warehouseRepository.Table on inventory.WarehouseId equals warehouse.Id
+               where !product.Deleted
+               select new InventoryReportRow
+               {
+                   SourceEntityId = inventory.Id,
+                   WarehouseName = warehouse.Name,
+                   ProductName = product.Name,
+                   ProductSku = product.Sku,
+                   ProductPublished = product.Published,
+                   ProductPrice = product.Price,
+                   ProductCost = product.ProductCost,
+                   StockQuantity = inventory.StockQuantity,
+                   ReservedQuantity = inventory.ReservedQuantity,
+                   AvailableQuantity = inventory.StockQuantity - inventory.ReservedQuantity
+               };
+    }
+
+    #endregion
 }

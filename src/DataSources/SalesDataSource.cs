@@ -144,4 +144,49 @@ public class SalesDataSource : IReportDataSource
     ];
 
     #endregion
+
+    #region Methods
+
+    public IQueryable CreateQuery(int storeId)
+    {
+        // Deleted orders never appear; a positive store id keeps only that store's orders.
+        var orders = _orderRepository.Table.Where(order => !order.Deleted);
+        if (storeId > 0)
+        {
+            orders = orders.Where(order => order.StoreId == storeId);
+        }
+
+        // One row per order item. Customer, billing address and country are left joins, so an order
+        // without them still lists with those columns empty. The projection stays an IQueryable, so
+        // the report's filters, sorts and paging run in SQL.
+        return from orderItem in _orderItemRepository.Table
+               join order in orders on orderItem.OrderId equals order.Id
+               join product in _productRepository.Table on orderItem.ProductId equals product.Id
+               from customer in _customerRepository.Table.Where(customer => customer.Id == order.CustomerId).DefaultIfEmpty()
+               from address in _addressRepository.Table.Where(address => address.Id == order.BillingAddressId).DefaultIfEmpty()
+               from country in _countryRepository.Table.Where(country => country.Id == address.CountryId).DefaultIfEmpty()
+               select new SalesReportRow
+               {
+                   SourceEntityId = orderItem.Id,
+                   OrderCreatedOnUtc = order.CreatedOnUtc,
+                   OrderNumber = order.CustomOrderNumber,
+                   OrderStatusId = order.OrderStatusId,
+                   PaymentStatusId = order.PaymentStatusId,
+                   StoreId = order.StoreId,
+                   ProductName = product.Name,
+                   ProductSku = product.Sku,
+                   Quantity = orderItem.Quantity,
+                   UnitPriceExclTax = orderItem.UnitPriceExclTax,
+                   UnitPriceInclTax = orderItem.UnitPriceInclTax,
+                   PriceExclTax = orderItem.PriceExclTax,
+                   PriceInclTax = orderItem.PriceInclTax,
+                   DiscountAmountExclTax = orderItem.DiscountAmountExclTax,
+                   OriginalProductCost = orderItem.OriginalProductCost,
+                   CustomerEmail = customer.Email,
+                   CustomerName = customer == null ? null : customer.FirstName + " " + customer.LastName,
+                   BillingCountry = country.Name
+               };
+    }
+
+    #endregion
 }

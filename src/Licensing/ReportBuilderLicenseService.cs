@@ -114,8 +114,8 @@ public class ReportBuilderLicenseService : IReportBuilderLicenseService
     private async Task<int> CountSavedReportsAsync()
     {
         // Page size 1 is enough because only TotalCount is read; deleted reports are counted too,
-        // so deleting does not free a trial slot.
-        var page = await _reportDefinitionService.GetAllAsync(pageIndex: 0, pageSize: 1, includeDeleted: true);
+        // so deleting does not free a trial slot. Seeded templates are not the admin's own reports.
+        var page = await _reportDefinitionService.GetAllAsync(excludeTemplates: true, pageIndex: 0, pageSize: 1, includeDeleted: true);
         return page.TotalCount;
     }
 
@@ -186,7 +186,7 @@ public class ReportBuilderLicenseService : IReportBuilderLicenseService
     }
 
     /// <inheritdoc />
-    public virtual async Task<(int Used, int Limit)> GetTrialSavedReportUsageAsync()
+    public virtual async Task<(int Used, int Cap)> GetTrialSavedReportUsageAsync()
     {
         try
         {

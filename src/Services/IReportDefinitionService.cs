@@ -25,9 +25,11 @@ public interface IReportDefinitionService
     /// <param name="excludeTemplates">True to drop predefined templates; false to include them</param>
     /// <param name="pageIndex">The page index (0-based)</param>
     /// <param name="pageSize">The page size</param>
+    /// <param name="includeDeleted">True to include soft-deleted reports</param>
     /// <returns>A <see cref="Task"/> containing the page of saved reports</returns>
     Task<IPagedList<ReportDefinition>> GetAllAsync(int storeId = 0, int visibleToCustomerId = 0,
-        string dataSourceKey = null, bool excludeTemplates = false, int pageIndex = 0, int pageSize = int.MaxValue);
+        string dataSourceKey = null, bool excludeTemplates = false, int pageIndex = 0, int pageSize = int.MaxValue,
+        bool includeDeleted = false);
 
     /// <summary>
     /// Insert a saved report (validated first).

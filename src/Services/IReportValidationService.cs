@@ -1,3 +1,5 @@
+using FluentValidation.Results;
+
 namespace Nop.Plugin.Misc.ReportBuilder.Services;
 
 /// <summary>

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Nop.Core;
 using Nop.Data;
 using Nop.Plugin.Misc.ReportBuilder.Domain;
-using Nop.Services;
 
 namespace Nop.Plugin.Misc.ReportBuilder.Services;
 
@@ -51,7 +50,7 @@ public class ReportDefinitionService(
 
         // The build goes through the definition's own store id, so the same payload can pass for
         // one store and fail for another.
-        var buildResult = _queryBuilder.TryBuild(data, reportDefinition.StoreId, includeSql: true);
+        var buildResult = _queryBuilder.TryBuild(data, reportDefinition.StoreId, includeSensitiveData: true);
         if (!buildResult.Success)
             return buildResult.Errors;
 
@@ -74,7 +73,7 @@ public class ReportDefinitionService(
     }
 
     /// <inheritdoc />
-    public async Task<IPagedList<ReportDefinition>> GetAllAsync(int storeId = 0, int visibleToCustomerId = 0, string dataSourceKey = null, bool excludeTemplates = false, int pageIndex = 0, int pageSize = int.MaxValue)
+    public async Task<IPagedList<ReportDefinition>> GetAllAsync(int storeId = 0, int visibleToCustomerId = 0, string dataSourceKey = null, bool excludeTemplates = false, int pageIndex = 0, int pageSize = int.MaxValue, bool includeDeleted = false)
     {
         return await _reportDefinitionRepository.GetAllPagedAsync(query =>
         {
@@ -92,7 +91,7 @@ public class ReportDefinitionService(
 
             // Ordering by Id after Name keeps paging stable when several reports share a name.
             return query.OrderBy(definition => definition.Name).ThenBy(definition => definition.Id);
-        }, pageIndex, pageSize);
+        }, pageIndex, pageSize, includeDeleted);
     }
 
     /// <inheritdoc />

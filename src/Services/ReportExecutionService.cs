@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using LinqToDB;
+using LinqToDB.Async;
 using Nop.Plugin.Misc.ReportBuilder.Domain;
 using Nop.Services.Configuration;
 

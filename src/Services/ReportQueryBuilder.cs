@@ -63,7 +63,7 @@ public class ReportQueryBuilder : IReportQueryBuilder
             // Sensitive columns are dropped silently rather than reported, so a saved layout still
             // runs for users without access. If every column is sensitive, AtLeastOneColumn is
             // reported instead.
-            if (field.Sensitivity != FieldSensitivity.None && !includeSensitiveData)
+            if (field.Sensitivity != FieldSensitivity.Normal && !includeSensitiveData)
             {
                 continue;
             }
@@ -101,7 +101,7 @@ public class ReportQueryBuilder : IReportQueryBuilder
 
             // Unlike columns, a sensitive filter is an error, because silently dropping it would
             // widen the result set.
-            if (field.Sensitivity != FieldSensitivity.None && !includeSensitiveData)
+            if (field.Sensitivity != FieldSensitivity.Normal && !includeSensitiveData)
             {
                 result.Errors.Add(new ReportValidationError("SensitiveFieldDenied", field.Key));
                 continue;
@@ -156,7 +156,7 @@ public class ReportQueryBuilder : IReportQueryBuilder
                 continue;
             }
 
-            if (field.Sensitivity != FieldSensitivity.None && !includeSensitiveData)
+            if (field.Sensitivity != FieldSensitivity.Normal && !includeSensitiveData)
             {
                 result.Errors.Add(new ReportValidationError("SensitiveFieldDenied", field.Key));
                 continue;

@@ -15,7 +15,6 @@ using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Mvc;
 using Nop.Web.Framework.Mvc.Filters;
-using Nop.Web.Framework.Mvc.Routing;
 
 namespace Nop.Plugin.Misc.ReportBuilder.Areas.Admin.Controllers;
 

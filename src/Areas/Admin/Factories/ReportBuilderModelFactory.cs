@@ -183,10 +183,10 @@ public class ReportBuilderModelFactory(
 
             foreach (var field in source.Fields)
             {
-                var sensitive = field.Sensitivity != DataSensitivity.None;
+                var sensitive = field.Sensitivity != FieldSensitivity.Normal;
                 // When the store's toggle is off, sensitive fields are left out of the JSON
                 // entirely. When it is on, they are kept but marked Denied if the visitor cannot
-                // view sensitive data. Any sensitivity other than None counts as sensitive.
+                // view sensitive data. Any sensitivity other than Normal counts as sensitive.
                 if (sensitive && !sensitiveColumnsEnabled)
                     continue;
 

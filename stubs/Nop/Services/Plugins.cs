@@ -1,0 +1,156 @@
+// Stands in for the shop platform's plugin services: the descriptor comes from the plugin's plugin.json and the
+// installed version is kept as a setting.
+using System.Reflection;
+using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Domain.Customers;
+using Nop.Services.Configuration;
+
+namespace Nop.Services.Plugins
+{
+    /// <summary>
+    /// A plugin's lifecycle.
+    /// </summary>
+    public interface IPlugin
+    {
+        string GetConfigurationPageUrl();
+
+        Task InstallAsync();
+
+        Task UninstallAsync();
+
+        Task UpdateAsync(string currentVersion, string targetVersion);
+    }
+
+    /// <summary>
+    /// A plugin with nothing to do by default.
+    /// </summary>
+    public abstract class BasePlugin : IPlugin
+    {
+        public virtual string GetConfigurationPageUrl() => null;
+
+        public virtual Task InstallAsync() => Task.CompletedTask;
+
+        public virtual Task UninstallAsync() => Task.CompletedTask;
+
+        public virtual Task UpdateAsync(string currentVersion, string targetVersion) => Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// The plugin.json descriptor.
+    /// </summary>
+    public class PluginDescriptor
+    {
+        public string Group { get; set; }
+        public string FriendlyName { get; set; }
+        public string SystemName { get; set; }
+        public string Version { get; set; }
+        public IList<string> SupportedVersions { get; set; } = new List<string>();
+        public string FileName { get; set; }
+
+        /// <summary>
+        /// The plugin class in the assembly named by FileName.
+        /// </summary>
+        public Type PluginType => Assembly.Load(Path.GetFileNameWithoutExtension(FileName)).GetTypes()
+            .First(type => typeof(IPlugin).IsAssignableFrom(type) && !type.IsAbstract);
+    }
+
+    public enum LoadPluginsMode
+    {
+        All,
+        InstalledOnly
+    }
+
+    /// <summary>
+    /// Plugin descriptors and their installed state.
+    /// </summary>
+    public interface IPluginService
+    {
+        Task<PluginDescriptor> GetPluginDescriptorBySystemNameAsync<TPlugin>(string systemName,
+            LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly) where TPlugin : class, IPlugin;
+
+        Task<string> GetInstalledVersionAsync(string systemName);
+
+        Task SetInstalledVersionAsync(string systemName, string version);
+    }
+
+    public class PluginService : IPluginService
+    {
+        /// <summary>
+        /// Where the plugin's descriptor is read from.
+        /// </summary>
+        public static string DescriptorPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "plugin.json");
+
+        private readonly ISettingService _settingService;
+
+        public PluginService(ISettingService settingService)
+        {
+            _settingService = settingService;
+        }
+
+        private static string InstalledKey(string systemName) => $"plugins.installed.{systemName}";
+
+        public static PluginDescriptor ReadDescriptor()
+            => JsonSerializer.Deserialize<PluginDescriptor>(File.ReadAllText(DescriptorPath));
+
+        public async Task<string> GetInstalledVersionAsync(string systemName)
+        {
+            var version = await _settingService.GetSettingByKeyAsync(InstalledKey(systemName));
+            return string.IsNullOrEmpty(version) ? null : version;
+        }
+
+        public Task SetInstalledVersionAsync(string systemName, string version)
+            => _settingService.SetSettingAsync(InstalledKey(systemName), version ?? string.Empty);
+
+        public async Task<PluginDescriptor> GetPluginDescriptorBySystemNameAsync<TPlugin>(string systemName,
+            LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly) where TPlugin : class, IPlugin
+        {
+            var descriptor = ReadDescriptor();
+            if (!string.Equals(descriptor.SystemName, systemName, StringComparison.OrdinalIgnoreCase))
+                return null;
+
+            if (loadMode == LoadPluginsMode.InstalledOnly && await GetInstalledVersionAsync(systemName) == null)
+                return null;
+
+            return descriptor;
+        }
+    }
+
+    /// <summary>
+    /// Loads installed plugins.
+    /// </summary>
+    public interface IPluginManager<TPlugin> where TPlugin : class, IPlugin
+    {
+        Task<TPlugin> LoadPluginBySystemNameAsync(string systemName, Customer customer = null, int storeId = 0, string widgetZone = null);
+    }
+
+    public class PluginManager<TPlugin> : IPluginManager<TPlugin> where TPlugin : class, IPlugin
+    {
+        private readonly IPluginService _pluginService;
+        private readonly IServiceProvider _serviceProvider;
+
+        public PluginManager(IPluginService pluginService, IServiceProvider serviceProvider)
+        {
+            _pluginService = pluginService;
+            _serviceProvider = serviceProvider;
+        }
+
+        public async Task<TPlugin> LoadPluginBySystemNameAsync(string systemName, Customer customer = null, int storeId = 0, string widgetZone = null)
+        {
+            var descriptor = await _pluginService.GetPluginDescriptorBySystemNameAsync<TPlugin>(systemName);
+            return descriptor == null ? null : ActivatorUtilities.CreateInstance(_serviceProvider, descriptor.PluginType) as TPlugin;
+        }
+    }
+}
+
+namespace Nop.Services.Common
+{
+    using Nop.Services.Plugins;
+
+    /// <summary>
+    /// A plugin that is neither a payment, shipping nor widget plugin.
+    /// </summary>
+    public interface IMiscPlugin : IPlugin
+    {
+    }
+}
