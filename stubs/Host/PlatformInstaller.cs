@@ -21,6 +21,7 @@ public static class PlatformInstaller
     {
         ["Admin.Common.Yes"] = "Yes",
         ["Admin.Common.No"] = "No",
+        ["Admin.Common.Save"] = "Save",
         ["Admin.Plugins.Saved"] = "The plugin has been updated successfully.",
         ["Admin.AccessDenied.Description"] = "You do not have permission to perform the selected operation."
     };

@@ -160,6 +160,21 @@ namespace Nop.Web.Framework.Mvc.ModelBinding
     }
 }
 
+namespace Nop.Web.Framework.Mvc.Razor
+{
+    /// <summary>
+    /// Base of the admin views: T(key) gives a resource text, formatted with the arguments.
+    /// </summary>
+    public abstract class NopRazorPage<TModel> : Microsoft.AspNetCore.Mvc.Razor.RazorPage<TModel>
+    {
+        public string T(string resourceKey, params object[] args)
+        {
+            var text = Context.RequestServices.GetRequiredService<ILocalizationService>().GetResourceAsync(resourceKey).GetAwaiter().GetResult();
+            return args.Length == 0 ? text : string.Format(text, args);
+        }
+    }
+}
+
 namespace Nop.Web.Framework.Models
 {
     /// <summary>
