@@ -63,9 +63,10 @@ namespace Nop.Plugin.Misc.ReportBuilder.Licensing
             settings.OnlineValidationLastError = error;
             await settingService.SaveSettingAsync(settings, s => s.OnlineValidationLastAttemptAtUtc);
             await settingService.SaveSettingAsync(settings, s => s.OnlineValidationLastError);
-            // Without clearing the settings cache, later loads could still see the previous
-            // attempt time and error.
+            // Without clearing the settings cache and the cached status, later loads could still see
+            // the previous attempt time and error.
             await settingService.ClearCacheAsync();
+            licenseService.InvalidateCache();
         }
 
         /// <inheritdoc />

@@ -80,13 +80,13 @@ public static class PlatformInstaller
             Url = configuration["Store:Url"]
         });
 
-        var language = new Language { Name = "English", LanguageCulture = "en-US", UniqueSeoCode = "en", Published = true, DisplayOrder = 1 };
+        var language = new Language { LanguageCulture = "en-US", UniqueSeoCode = "en", Published = true, DisplayOrder = 1 };
         await services.GetRequiredService<IRepository<Language>>().InsertAsync(language);
         var resourceRepository = services.GetRequiredService<IRepository<LocaleStringResource>>();
         foreach (var (name, value) in _platformResources)
             await resourceRepository.InsertAsync(new LocaleStringResource { LanguageId = language.Id, ResourceName = name, ResourceValue = value });
 
-        var role = new CustomerRole { Name = "Administrators", SystemName = NopCustomerDefaults.AdministratorsRoleName, Active = true };
+        var role = new CustomerRole { SystemName = NopCustomerDefaults.AdministratorsRoleName, Active = true };
         await services.GetRequiredService<IRepository<CustomerRole>>().InsertAsync(role);
         var admin = new Customer
         {
@@ -102,7 +102,7 @@ public static class PlatformInstaller
         await services.GetRequiredService<IRepository<CustomerCustomerRoleMapping>>()
             .InsertAsync(new CustomerCustomerRoleMapping { CustomerId = admin.Id, CustomerRoleId = role.Id });
 
-        var currency = new Currency { Name = "US Dollar", CurrencyCode = "USD", DisplayLocale = "en-US" };
+        var currency = new Currency { CurrencyCode = "USD", DisplayLocale = "en-US" };
         await services.GetRequiredService<IRepository<Currency>>().InsertAsync(currency);
         await services.GetRequiredService<ISettingService>().SaveSettingAsync(new CurrencySettings { PrimaryStoreCurrencyId = currency.Id });
     }

@@ -10,6 +10,7 @@ using Nop.Core.Domain.Security;
 using Nop.Data;
 using Nop.Plugin.Misc.ReportBuilder;
 using Nop.Plugin.Misc.ReportBuilder.Domain;
+using Nop.Plugin.Misc.ReportBuilder.Licensing;
 using Nop.Services.Configuration;
 using Nop.Services.Plugins;
 using Nop.Web;
@@ -74,7 +75,7 @@ public class HostLifecycleTests
         await factory.WithScopeAsync(async services =>
         {
             await services.GetRequiredService<IPluginService>().SetInstalledVersionAsync(ReportBuilderDefaults.SystemName, "0.9.0");
-            await services.GetRequiredService<IRepository<Language>>().InsertAsync(new Language { Name = "Español", UniqueSeoCode = "es", Published = false });
+            await services.GetRequiredService<IRepository<Language>>().InsertAsync(new Language { UniqueSeoCode = "es", Published = false });
         });
 
         using var updated = new ShopFactory(factory.DatabasePath);
@@ -133,5 +134,8 @@ public class HostLifecycleTests
         Assert.Equal("HTTP 403", settings.OnlineValidationLastError);
         Assert.NotEmpty(settings.OnlineValidationLastAttemptAtUtc);
         Assert.Empty(settings.OnlineValidationResponse);
+        // The licence status read after the refused round shows it, not the status cached before it.
+        var status = await factory.WithScopeAsync(services => services.GetRequiredService<IReportBuilderLicenseService>().GetStatusAsync());
+        Assert.Equal(("HTTP 403", "None", false), (status.OnlineLastError, status.OnlineStatus, status.IsValid));
     }
 }

@@ -24,11 +24,11 @@ public class CacheKey
 /// </summary>
 public interface IStaticCacheManager
 {
-    CacheKey PrepareKeyForDefaultCache(CacheKey cacheKey, params object[] cacheKeyParameters);
+    CacheKey PrepareKeyForDefaultCache(CacheKey cacheKey);
 
     Task<T> GetAsync<T>(CacheKey key, Func<Task<T>> acquire);
 
-    Task RemoveByPrefixAsync(string prefix, params object[] prefixParameters);
+    Task RemoveByPrefixAsync(string prefix);
 }
 
 /// <summary>
@@ -44,11 +44,8 @@ public class MemoryCacheManager : IStaticCacheManager
         _memoryCache = memoryCache;
     }
 
-    public CacheKey PrepareKeyForDefaultCache(CacheKey cacheKey, params object[] cacheKeyParameters)
-    {
-        var key = cacheKeyParameters.Length == 0 ? cacheKey.Key : string.Format(cacheKey.Key, cacheKeyParameters);
-        return new CacheKey(key.ToLowerInvariant()) { CacheTime = cacheKey.CacheTime };
-    }
+    public CacheKey PrepareKeyForDefaultCache(CacheKey cacheKey)
+        => new(cacheKey.Key.ToLowerInvariant()) { CacheTime = cacheKey.CacheTime };
 
     public async Task<T> GetAsync<T>(CacheKey key, Func<Task<T>> acquire)
     {
@@ -61,9 +58,9 @@ public class MemoryCacheManager : IStaticCacheManager
         return value;
     }
 
-    public Task RemoveByPrefixAsync(string prefix, params object[] prefixParameters)
+    public Task RemoveByPrefixAsync(string prefix)
     {
-        var keyPrefix = (prefixParameters.Length == 0 ? prefix : string.Format(prefix, prefixParameters)).ToLowerInvariant();
+        var keyPrefix = prefix.ToLowerInvariant();
         foreach (var key in _keys.Keys.Where(key => key.StartsWith(keyPrefix, StringComparison.Ordinal)))
         {
             _memoryCache.Remove(key);

@@ -1,5 +1,4 @@
 // Stands in for the shop platform's Nop.Core assembly: only the types and members the plugin calls.
-using System.Collections;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Stores;
@@ -27,10 +26,7 @@ namespace Nop.Core
     /// </summary>
     public interface IPagedList<T> : IList<T>
     {
-        int PageIndex { get; }
-        int PageSize { get; }
         int TotalCount { get; }
-        int TotalPages { get; }
     }
 
     /// <summary>
@@ -38,18 +34,13 @@ namespace Nop.Core
     /// </summary>
     public class PagedList<T> : List<T>, IPagedList<T>
     {
-        public PagedList(IList<T> items, int pageIndex, int pageSize, int totalCount)
+        public PagedList(IList<T> items, int totalCount)
         {
             AddRange(items);
-            PageIndex = pageIndex;
-            PageSize = pageSize;
             TotalCount = totalCount;
         }
 
-        public int PageIndex { get; }
-        public int PageSize { get; }
         public int TotalCount { get; }
-        public int TotalPages => PageSize <= 0 ? 0 : (int)Math.Ceiling(TotalCount / (double)PageSize);
     }
 
     /// <summary>

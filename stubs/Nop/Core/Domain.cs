@@ -48,7 +48,6 @@ namespace Nop.Core.Domain.Customers
 
     public class CustomerRole : BaseEntity
     {
-        public string Name { get; set; }
         public string SystemName { get; set; }
         public bool Active { get; set; }
     }
@@ -74,7 +73,6 @@ namespace Nop.Core.Domain.Directory
 
     public class Currency : BaseEntity
     {
-        public string Name { get; set; }
         public string CurrencyCode { get; set; }
         public string DisplayLocale { get; set; }
         public string CustomFormatting { get; set; }
@@ -90,7 +88,6 @@ namespace Nop.Core.Domain.Localization
 {
     public class Language : BaseEntity
     {
-        public string Name { get; set; }
         public string LanguageCulture { get; set; }
         public string UniqueSeoCode { get; set; }
         public bool Published { get; set; }

@@ -99,12 +99,6 @@ namespace Nop.Data
             Connection.Delete(entity);
         }
 
-        public void UpdateEntity<TEntity>(TEntity entity) where TEntity : BaseEntity
-        {
-            EnsureMapped<TEntity>();
-            Connection.Update(entity);
-        }
-
         public void Dispose() => _connection?.Dispose();
     }
 
@@ -120,11 +114,11 @@ namespace Nop.Data
         Task<IPagedList<TEntity>> GetAllPagedAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null,
             int pageIndex = 0, int pageSize = int.MaxValue, bool includeDeleted = true);
 
-        Task InsertAsync(TEntity entity, bool publishEvent = true);
+        Task InsertAsync(TEntity entity);
 
         Task UpdateAsync(TEntity entity, bool publishEvent = true);
 
-        Task DeleteAsync(TEntity entity, bool publishEvent = true);
+        Task DeleteAsync(TEntity entity);
     }
 
     /// <summary>
@@ -175,10 +169,10 @@ namespace Nop.Data
             var skip = (int)Math.Min((long)pageIndex * pageSize, int.MaxValue);
             var items = await query.Skip(skip).Take(pageSize).ToListAsync();
 
-            return new PagedList<TEntity>(items, pageIndex, pageSize, totalCount);
+            return new PagedList<TEntity>(items, totalCount);
         }
 
-        public async Task InsertAsync(TEntity entity, bool publishEvent = true)
+        public async Task InsertAsync(TEntity entity)
         {
             ArgumentNullException.ThrowIfNull(entity);
             _dataProvider.Table<TEntity>();
@@ -195,13 +189,13 @@ namespace Nop.Data
         /// <summary>
         /// A soft-deleted entity is only flagged; any other is removed.
         /// </summary>
-        public async Task DeleteAsync(TEntity entity, bool publishEvent = true)
+        public async Task DeleteAsync(TEntity entity)
         {
             ArgumentNullException.ThrowIfNull(entity);
             if (entity is ISoftDeletedEntity softDeleted)
             {
                 softDeleted.Deleted = true;
-                await UpdateAsync(entity, publishEvent);
+                await UpdateAsync(entity);
                 return;
             }
 

@@ -2,7 +2,6 @@
 using LinqToDB;
 using LinqToDB.Async;
 using Nop.Core;
-using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Logging;
 using Nop.Data;
@@ -18,7 +17,7 @@ namespace Nop.Services.Localization
 
         Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null);
 
-        Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null);
+        Task DeleteLocaleResourcesAsync(string resourceNamePrefix);
     }
 
     /// <summary>
@@ -77,11 +76,11 @@ namespace Nop.Services.Localization
             }
         }
 
-        public async Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null)
+        public async Task DeleteLocaleResourcesAsync(string resourceNamePrefix)
         {
             var prefix = resourceNamePrefix.ToLowerInvariant();
             await _resourceRepository.Table
-                .Where(r => r.ResourceName.ToLower().StartsWith(prefix) && (!languageId.HasValue || r.LanguageId == languageId.Value))
+                .Where(r => r.ResourceName.ToLower().StartsWith(prefix))
                 .DeleteAsync();
         }
     }
@@ -91,7 +90,7 @@ namespace Nop.Services.Localization
     /// </summary>
     public interface ILanguageService
     {
-        Task<IList<Language>> GetAllLanguagesAsync(bool showHidden = false, int storeId = 0);
+        Task<IList<Language>> GetAllLanguagesAsync(bool showHidden = false);
     }
 
     public class LanguageService : ILanguageService
@@ -106,7 +105,7 @@ namespace Nop.Services.Localization
         /// <summary>
         /// Published languages, or all of them with showHidden, in display order.
         /// </summary>
-        public async Task<IList<Language>> GetAllLanguagesAsync(bool showHidden = false, int storeId = 0)
+        public async Task<IList<Language>> GetAllLanguagesAsync(bool showHidden = false)
             => await _languageRepository.Table
                 .Where(language => showHidden || language.Published)
                 .OrderBy(language => language.DisplayOrder).ThenBy(language => language.Id)
@@ -121,9 +120,9 @@ namespace Nop.Services.Logging
     /// </summary>
     public interface ILogger
     {
-        Task WarningAsync(string message, Exception exception = null, Customer customer = null);
+        Task WarningAsync(string message, Exception exception = null);
 
-        Task ErrorAsync(string message, Exception exception = null, Customer customer = null);
+        Task ErrorAsync(string message, Exception exception = null);
     }
 
     /// <summary>
@@ -147,10 +146,10 @@ namespace Nop.Services.Logging
                 CreatedOnUtc = DateTime.UtcNow
             });
 
-        public Task WarningAsync(string message, Exception exception = null, Customer customer = null)
+        public Task WarningAsync(string message, Exception exception = null)
             => InsertAsync(LogLevel.Warning, message, exception);
 
-        public Task ErrorAsync(string message, Exception exception = null, Customer customer = null)
+        public Task ErrorAsync(string message, Exception exception = null)
             => InsertAsync(LogLevel.Error, message, exception);
     }
 }

@@ -3,7 +3,6 @@
 using System.Reflection;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
-using Nop.Core.Domain.Customers;
 using Nop.Services.Configuration;
 
 namespace Nop.Services.Plugins
@@ -41,11 +40,8 @@ namespace Nop.Services.Plugins
     /// </summary>
     public class PluginDescriptor
     {
-        public string Group { get; set; }
-        public string FriendlyName { get; set; }
         public string SystemName { get; set; }
         public string Version { get; set; }
-        public IList<string> SupportedVersions { get; set; } = new List<string>();
         public string FileName { get; set; }
 
         /// <summary>
@@ -55,19 +51,15 @@ namespace Nop.Services.Plugins
             .First(type => typeof(IPlugin).IsAssignableFrom(type) && !type.IsAbstract);
     }
 
-    public enum LoadPluginsMode
-    {
-        All,
-        InstalledOnly
-    }
-
     /// <summary>
     /// Plugin descriptors and their installed state.
     /// </summary>
     public interface IPluginService
     {
-        Task<PluginDescriptor> GetPluginDescriptorBySystemNameAsync<TPlugin>(string systemName,
-            LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly) where TPlugin : class, IPlugin;
+        /// <summary>
+        /// The descriptor of an installed plugin, else null.
+        /// </summary>
+        Task<PluginDescriptor> GetPluginDescriptorBySystemNameAsync<TPlugin>(string systemName) where TPlugin : class, IPlugin;
 
         Task<string> GetInstalledVersionAsync(string systemName);
 
@@ -102,17 +94,13 @@ namespace Nop.Services.Plugins
         public Task SetInstalledVersionAsync(string systemName, string version)
             => _settingService.SetSettingAsync(InstalledKey(systemName), version ?? string.Empty);
 
-        public async Task<PluginDescriptor> GetPluginDescriptorBySystemNameAsync<TPlugin>(string systemName,
-            LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly) where TPlugin : class, IPlugin
+        public async Task<PluginDescriptor> GetPluginDescriptorBySystemNameAsync<TPlugin>(string systemName) where TPlugin : class, IPlugin
         {
             var descriptor = ReadDescriptor();
-            if (!string.Equals(descriptor.SystemName, systemName, StringComparison.OrdinalIgnoreCase))
-                return null;
-
-            if (loadMode == LoadPluginsMode.InstalledOnly && await GetInstalledVersionAsync(systemName) == null)
-                return null;
-
-            return descriptor;
+            return string.Equals(descriptor.SystemName, systemName, StringComparison.OrdinalIgnoreCase)
+                   && await GetInstalledVersionAsync(systemName) != null
+                ? descriptor
+                : null;
         }
     }
 
@@ -121,7 +109,7 @@ namespace Nop.Services.Plugins
     /// </summary>
     public interface IPluginManager<TPlugin> where TPlugin : class, IPlugin
     {
-        Task<TPlugin> LoadPluginBySystemNameAsync(string systemName, Customer customer = null, int storeId = 0, string widgetZone = null);
+        Task<TPlugin> LoadPluginBySystemNameAsync(string systemName);
     }
 
     public class PluginManager<TPlugin> : IPluginManager<TPlugin> where TPlugin : class, IPlugin
@@ -135,7 +123,7 @@ namespace Nop.Services.Plugins
             _serviceProvider = serviceProvider;
         }
 
-        public async Task<TPlugin> LoadPluginBySystemNameAsync(string systemName, Customer customer = null, int storeId = 0, string widgetZone = null)
+        public async Task<TPlugin> LoadPluginBySystemNameAsync(string systemName)
         {
             var descriptor = await _pluginService.GetPluginDescriptorBySystemNameAsync<TPlugin>(systemName);
             return descriptor == null ? null : ActivatorUtilities.CreateInstance(_serviceProvider, descriptor.PluginType) as TPlugin;

@@ -187,11 +187,11 @@ namespace Nop.Services.Messages
     /// </summary>
     public interface INotificationService
     {
-        void SuccessNotification(string message, bool encode = true);
+        void SuccessNotification(string message);
 
-        void WarningNotification(string message, bool encode = true);
+        void WarningNotification(string message);
 
-        void ErrorNotification(string message, bool encode = true);
+        void ErrorNotification(string message);
     }
 
     /// <summary>
@@ -228,11 +228,11 @@ namespace Nop.Services.Messages
             tempData[TempDataKey] = JsonSerializer.Serialize(messages);
         }
 
-        public void SuccessNotification(string message, bool encode = true) => Add("success", message);
+        public void SuccessNotification(string message) => Add("success", message);
 
-        public void WarningNotification(string message, bool encode = true) => Add("warning", message);
+        public void WarningNotification(string message) => Add("warning", message);
 
-        public void ErrorNotification(string message, bool encode = true) => Add("error", message);
+        public void ErrorNotification(string message) => Add("error", message);
     }
 }
 

@@ -202,15 +202,7 @@ namespace Nop.Web.Framework.Models
 
         public int PageSize { get; set; } = 15;
 
-        public string AvailablePageSizes { get; set; }
-
-        public string Draw { get; set; }
-
-        public void SetGridPageSize(int pageSize = 15, string availablePageSizes = "15, 30, 50, 100")
-        {
-            PageSize = pageSize;
-            AvailablePageSizes = availablePageSizes;
-        }
+        public void SetGridPageSize(int pageSize = 15) => PageSize = pageSize;
     }
 
     /// <summary>
@@ -219,10 +211,6 @@ namespace Nop.Web.Framework.Models
     public record BasePagedListModel<T> : BaseNopModel where T : BaseNopModel
     {
         public IEnumerable<T> Data { get; set; }
-
-        public string Draw { get; set; }
-
-        public int RecordsFiltered { get; set; }
 
         public int RecordsTotal { get; set; }
     }
@@ -247,9 +235,7 @@ namespace Nop.Web.Framework.Models.Extensions
                 data.Add(item);
 
             listModel.Data = data;
-            listModel.Draw = searchModel?.Draw;
             listModel.RecordsTotal = objectList?.TotalCount ?? 0;
-            listModel.RecordsFiltered = listModel.RecordsTotal;
             return listModel;
         }
     }
