@@ -107,9 +107,42 @@ namespace Nop.Core.Configuration
 
 namespace Nop.Core.Infrastructure
 {
+    using System.Reflection;
     using Microsoft.AspNetCore.Builder;
     using Microsoft.Extensions.Configuration;
     using Microsoft.Extensions.DependencyInjection;
+
+    /// <summary>
+    /// Finds classes in the platform's assembly and in every loaded assembly that references it (the plugins);
+    /// each assembly is read once.
+    /// </summary>
+    public static class NopTypeFinder
+    {
+        private static readonly Dictionary<Assembly, Type[]> _types = new();
+
+        public static IList<Type> FindClassesOf(Type baseType)
+        {
+            lock (_types)
+            {
+                foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(assembly => !assembly.IsDynamic && !_types.ContainsKey(assembly)))
+                {
+                    var isNop = assembly == typeof(NopTypeFinder).Assembly || assembly.GetReferencedAssemblies().Any(name => name.Name == "Nop");
+                    try
+                    {
+                        _types[assembly] = isNop ? assembly.GetTypes() : [];
+                    }
+                    catch (ReflectionTypeLoadException exception)
+                    {
+                        _types[assembly] = exception.Types.Where(type => type != null).ToArray();
+                    }
+                }
+
+                return _types.Values.SelectMany(types => types)
+                    .Where(type => type.IsClass && !type.IsAbstract && baseType.IsAssignableFrom(type))
+                    .ToList();
+            }
+        }
+    }
 
     /// <summary>
     /// A plugin's hook into the application's start.

@@ -7,6 +7,7 @@ using LinqToDB.Data;
 using LinqToDB.Mapping;
 using Nop.Core;
 using Nop.Core.Caching;
+using Nop.Core.Infrastructure;
 using Nop.Data.Mapping;
 
 namespace Nop.Data
@@ -39,22 +40,18 @@ namespace Nop.Data
         }
 
         /// <summary>
-        /// The scope's connection; entity tables are mapped to their names before first use.
+        /// The scope's connection.
         /// </summary>
         public DataConnection Connection => _connection ??= CreateConnection();
 
         /// <summary>
-        /// Maps every entity type of the loaded assemblies first, as a connection does not see mappings added
-        /// after it was made.
+        /// Maps every entity type of the loaded assemblies to its table first, as a connection does not see
+        /// mappings added after it was made.
         /// </summary>
         private DataConnection CreateConnection()
         {
             var ensureMapped = typeof(SqliteNopDataProvider).GetMethod(nameof(EnsureMapped), BindingFlags.NonPublic | BindingFlags.Static)!;
-            foreach (var entityType in AppDomain.CurrentDomain.GetAssemblies()
-                         .Where(assembly => !assembly.IsDynamic && (assembly == typeof(BaseEntity).Assembly
-                             || assembly.GetReferencedAssemblies().Any(name => name.Name == "Nop")))
-                         .SelectMany(assembly => assembly.GetTypes())
-                         .Where(type => type.IsSubclassOf(typeof(BaseEntity)) && !type.IsAbstract))
+            foreach (var entityType in NopTypeFinder.FindClassesOf(typeof(BaseEntity)))
                 ensureMapped.MakeGenericMethod(entityType).Invoke(null, null);
 
             return new DataConnection(new DataOptions()
@@ -78,26 +75,15 @@ namespace Nop.Data
             }
         }
 
-        public ITable<TEntity> Table<TEntity>() where TEntity : BaseEntity
-        {
-            EnsureMapped<TEntity>();
-            return Connection.GetTable<TEntity>();
-        }
-
-        public IQueryable<TEntity> GetTable<TEntity>() where TEntity : BaseEntity => Table<TEntity>();
+        public IQueryable<TEntity> GetTable<TEntity>() where TEntity : BaseEntity => Connection.GetTable<TEntity>();
 
         public TEntity InsertEntity<TEntity>(TEntity entity) where TEntity : BaseEntity
         {
-            EnsureMapped<TEntity>();
             entity.Id = Connection.InsertWithInt32Identity(entity);
             return entity;
         }
 
-        public void DeleteEntity<TEntity>(TEntity entity) where TEntity : BaseEntity
-        {
-            EnsureMapped<TEntity>();
-            Connection.Delete(entity);
-        }
+        public void DeleteEntity<TEntity>(TEntity entity) where TEntity : BaseEntity => Connection.Delete(entity);
 
         public void Dispose() => _connection?.Dispose();
     }
@@ -175,14 +161,12 @@ namespace Nop.Data
         public async Task InsertAsync(TEntity entity)
         {
             ArgumentNullException.ThrowIfNull(entity);
-            _dataProvider.Table<TEntity>();
             entity.Id = await _dataProvider.Connection.InsertWithInt32IdentityAsync(entity);
         }
 
         public async Task UpdateAsync(TEntity entity, bool publishEvent = true)
         {
             ArgumentNullException.ThrowIfNull(entity);
-            _dataProvider.Table<TEntity>();
             await _dataProvider.Connection.UpdateAsync(entity);
         }
 
@@ -199,7 +183,6 @@ namespace Nop.Data
                 return;
             }
 
-            _dataProvider.Table<TEntity>();
             await _dataProvider.Connection.DeleteAsync(entity);
         }
     }
@@ -223,30 +206,16 @@ namespace Nop.Data.Mapping
     public static class NameCompatibilityManager
     {
         private static readonly Dictionary<Type, string> _tableNames = new();
-        private static readonly HashSet<Assembly> _scanned = new();
+        private static readonly HashSet<Type> _read = new();
 
         public static string GetTableName(Type type)
         {
             lock (_tableNames)
             {
-                foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(assembly => !assembly.IsDynamic && _scanned.Add(assembly)
-                    && (assembly == typeof(NameCompatibilityManager).Assembly || assembly.GetReferencedAssemblies().Any(name => name.Name == "Nop"))))
+                foreach (var compatibility in NopTypeFinder.FindClassesOf(typeof(INameCompatibility)).Where(_read.Add))
                 {
-                    Type[] types;
-                    try
-                    {
-                        types = assembly.GetTypes();
-                    }
-                    catch (ReflectionTypeLoadException exception)
-                    {
-                        types = exception.Types.Where(t => t != null).ToArray();
-                    }
-
-                    foreach (var compatibility in types.Where(t => typeof(INameCompatibility).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract))
-                    {
-                        foreach (var (entityType, tableName) in ((INameCompatibility)Activator.CreateInstance(compatibility)).TableNames)
-                            _tableNames[entityType] = tableName;
-                    }
+                    foreach (var (entityType, tableName) in ((INameCompatibility)Activator.CreateInstance(compatibility)).TableNames)
+                        _tableNames[entityType] = tableName;
                 }
 
                 return _tableNames.TryGetValue(type, out var name) ? name : type.Name;

@@ -8,6 +8,7 @@ using FluentMigrator.Infrastructure;
 using FluentMigrator.Runner;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core;
+using Nop.Core.Infrastructure;
 using Nop.Data.Mapping;
 using Nop.Data.Mapping.Builders;
 
@@ -133,10 +134,7 @@ namespace Nop.Data.Extensions
             var table = (CreateTableExpressionBuilder)expressionRoot.Table(NameCompatibilityManager.GetTableName(type));
             table.WithColumn(nameof(BaseEntity.Id)).AsInt32().PrimaryKey().Identity();
 
-            var builderType = type.Assembly.GetTypes().Concat(AppDomain.CurrentDomain.GetAssemblies()
-                    .Where(assembly => assembly.GetReferencedAssemblies().Any(name => name.Name == type.Assembly.GetName().Name))
-                    .SelectMany(assembly => assembly.GetTypes()))
-                .FirstOrDefault(candidate => !candidate.IsAbstract && candidate.BaseType == typeof(NopEntityBuilder<>).MakeGenericType(type));
+            var builderType = NopTypeFinder.FindClassesOf(typeof(NopEntityBuilder<>).MakeGenericType(type)).FirstOrDefault();
             if (builderType != null)
                 builderType.GetMethod(nameof(NopEntityBuilder<BaseEntity>.MapEntity))!.Invoke(Activator.CreateInstance(builderType), new object[] { table });
 

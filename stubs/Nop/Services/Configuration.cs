@@ -50,7 +50,9 @@ public class SettingService : ISettingService
         _settingRepository = settingRepository;
     }
 
-    private static string Key<T>(string propertyName) => $"{typeof(T).Name}.{propertyName}".ToLowerInvariant();
+    private static string Prefix<T>() => $"{typeof(T).Name}.".ToLowerInvariant();
+
+    private static string Key<T>(string propertyName) => Prefix<T>() + propertyName.ToLowerInvariant();
 
     private static string Key<T, TPropType>(Expression<Func<T, TPropType>> keySelector)
         => Key<T>(((MemberExpression)keySelector.Body).Member.Name);
@@ -86,10 +88,18 @@ public class SettingService : ISettingService
 
     public async Task<T> LoadSettingAsync<T>(int storeId = 0) where T : ISettings, new()
     {
+        // One read of the class's rows for the store and for store 0; the store's own value wins.
+        var prefix = Prefix<T>();
+        var rows = await _settingRepository.Table
+            .Where(setting => setting.Name.StartsWith(prefix) && (setting.StoreId == storeId || setting.StoreId == 0))
+            .ToListAsync();
+
         var settings = new T();
         foreach (var property in Properties<T>())
         {
-            var value = await GetSettingByKeyAsync(Key<T>(property.Name), storeId);
+            var key = Key<T>(property.Name);
+            var value = (rows.FirstOrDefault(setting => setting.Name == key && setting.StoreId == storeId)
+                ?? rows.FirstOrDefault(setting => setting.Name == key && setting.StoreId == 0))?.Value;
             if (value == null)
                 continue;
 
@@ -141,7 +151,7 @@ public class SettingService : ISettingService
 
     public async Task DeleteSettingAsync<T>() where T : ISettings, new()
     {
-        var prefix = $"{typeof(T).Name}.".ToLowerInvariant();
+        var prefix = Prefix<T>();
         foreach (var setting in await _settingRepository.Table.Where(setting => setting.Name.StartsWith(prefix)).ToListAsync())
             await _settingRepository.DeleteAsync(setting);
     }

@@ -47,8 +47,10 @@ namespace Nop.Services.Plugins
         /// <summary>
         /// The plugin class in the assembly named by FileName.
         /// </summary>
-        public Type PluginType => Assembly.Load(Path.GetFileNameWithoutExtension(FileName)).GetTypes()
+        public Type PluginType => _pluginType ??= Assembly.Load(Path.GetFileNameWithoutExtension(FileName)).GetTypes()
             .First(type => typeof(IPlugin).IsAssignableFrom(type) && !type.IsAbstract);
+
+        private Type _pluginType;
     }
 
     /// <summary>
@@ -69,9 +71,10 @@ namespace Nop.Services.Plugins
     public class PluginService : IPluginService
     {
         /// <summary>
-        /// Where the plugin's descriptor is read from.
+        /// The plugin.json beside the application, read once.
         /// </summary>
-        public static string DescriptorPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "plugin.json");
+        private static readonly Lazy<PluginDescriptor> _descriptor = new(() =>
+            JsonSerializer.Deserialize<PluginDescriptor>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "plugin.json"))));
 
         private readonly ISettingService _settingService;
 
@@ -82,8 +85,7 @@ namespace Nop.Services.Plugins
 
         private static string InstalledKey(string systemName) => $"plugins.installed.{systemName}";
 
-        public static PluginDescriptor ReadDescriptor()
-            => JsonSerializer.Deserialize<PluginDescriptor>(File.ReadAllText(DescriptorPath));
+        public static PluginDescriptor ReadDescriptor() => _descriptor.Value;
 
         public async Task<string> GetInstalledVersionAsync(string systemName)
         {

@@ -14,6 +14,7 @@ using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.ScheduleTasks;
 using Nop.Core.Domain.Security;
 using Nop.Core.Domain.Stores;
+using Nop.Core.Infrastructure;
 using Nop.Data;
 
 namespace Nop.Services.ScheduleTasks
@@ -128,10 +129,7 @@ namespace Nop.Services.Security
         /// </summary>
         public async Task InsertPermissionsAsync()
         {
-            var managers = AppDomain.CurrentDomain.GetAssemblies()
-                .Where(assembly => !assembly.IsDynamic && assembly.GetReferencedAssemblies().Any(name => name.Name == "Nop"))
-                .SelectMany(assembly => assembly.GetTypes())
-                .Where(type => typeof(IPermissionConfigManager).IsAssignableFrom(type) && type.IsClass && !type.IsAbstract);
+            var managers = NopTypeFinder.FindClassesOf(typeof(IPermissionConfigManager));
 
             foreach (var config in managers.SelectMany(type => ((IPermissionConfigManager)Activator.CreateInstance(type)).AllConfigs))
             {
