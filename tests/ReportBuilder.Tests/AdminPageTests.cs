@@ -63,6 +63,12 @@ public sealed class AdminPageTests : IAsyncLifetime, IDisposable
         return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
     }
 
+    /// <summary>
+    /// Turns sensitive columns off for store 1 alone; the shared setting stays on.
+    /// </summary>
+    private Task StoreOneWithoutSensitiveColumnsAsync() => _factory.WithScopeAsync(services => services.GetRequiredService<ISettingService>()
+        .SaveSettingAsync(new ReportBuilderSettings { AllowSensitiveColumns = false }, s => s.AllowSensitiveColumns, 1));
+
     private Task<ReportDefinition> TemplateAsync() => _factory.WithScopeAsync(services =>
         services.GetRequiredService<IRepository<ReportDefinition>>().Table.FirstAsync(d => d.IsSeededTemplate));
 
@@ -163,6 +169,12 @@ public sealed class AdminPageTests : IAsyncLifetime, IDisposable
         var errors = JsonDocument.Parse(await malformed.Content.ReadAsStringAsync()).RootElement;
         Assert.False(errors.GetProperty("success").GetBoolean());
         Assert.Single(errors.GetProperty("errors").EnumerateArray());
+
+        await StoreOneWithoutSensitiveColumnsAsync();
+        var withEmail = SalesDefinition.Replace("\"order.status\"", "\"order.status\",\"customer.email\"");
+        var storeOne = await PostAsync("/Admin/ReportDesigner/Preview", new() { ["DefinitionJson"] = withEmail, ["StoreId"] = "1" });
+        var storeOneColumns = JsonDocument.Parse(await storeOne.Content.ReadAsStringAsync()).RootElement.GetProperty("columns");
+        Assert.Equal("[\"Order number\",\"Quantity\",\"Order date\",\"Order status\"]", storeOneColumns.GetRawText());
     }
 
     [Fact]
@@ -226,8 +238,15 @@ public sealed class AdminPageTests : IAsyncLifetime, IDisposable
     [Fact]
     public async Task An_own_report_exports_from_the_list_and_is_deleted_but_still_counts_for_the_trial()
     {
-        var saved = await PostAsync("/Admin/ReportDesigner/Edit", Designer("Mine", SalesDefinition));
+        await StoreOneWithoutSensitiveColumnsAsync();
+        var form = Designer("Mine", SalesDefinition.Replace("\"order.status\"", "\"order.status\",\"customer.email\""));
+        form["StoreId"] = "1";
+        var saved = await PostAsync("/Admin/ReportDesigner/Edit", form);
         var id = int.Parse(saved.Headers.Location!.ToString().Split('/').Last());
+
+        // The report runs under its store's override, so the email column is left out.
+        var csv = await _client.GetStringAsync($"/Admin/ReportBuilder/ExportById?id={id}&format=Csv");
+        Assert.StartsWith("Order number,Quantity,Order date,Order status\r\n", csv.TrimStart('\uFEFF'));
 
         var export = await _client.GetAsync($"/Admin/ReportBuilder/ExportById?id={id}&format=Xlsx");
         Assert.Equal("Mine.xlsx", export.Content.Headers.ContentDisposition!.FileName);

@@ -75,7 +75,7 @@ public class ReportCsvService : ReportExportServiceBase, IReportExportService
             FieldFormat.DateTime when value is DateTime utcValue
                 => (await ToUserTimeAsync(utcValue)).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
             FieldFormat.Boolean => value is true ? booleanLabels.Yes : booleanLabels.No,
-            FieldFormat.Enumeration => ResolveEnumLabel(enumLabels[columnIndex], value),
+            FieldFormat.Enumeration => ResolveEnumLabel(enumLabels.GetValueOrDefault(columnIndex, []), value),
             _ => value.ToString() ?? string.Empty
         };
     }

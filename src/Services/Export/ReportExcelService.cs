@@ -125,9 +125,8 @@ public class ReportExcelService : ReportExportServiceBase, IReportExportService
                         cell.Value = value is true ? booleanLabels.Yes : booleanLabels.No;
                         break;
                     case FieldFormat.Enumeration:
-                        // Same assumption as the CSV path: an enumeration column needs an entry in
-                        // enumLabels at this index.
-                        cell.Value = ResolveEnumLabel(enumLabels[i], value);
+                        // As in the CSV path, a column without labels (no EnumType) shows the number.
+                        cell.Value = ResolveEnumLabel(enumLabels.GetValueOrDefault(i, []), value);
                         break;
                     default:
                         cell.Value = value.ToString();

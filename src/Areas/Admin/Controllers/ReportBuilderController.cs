@@ -71,12 +71,12 @@ public class ReportBuilderController : BasePluginController
         => definition.IsShared || definition.OwnerCustomerId == customerId;
 
     /// <summary>
-    /// Both the store-0 setting and the permission must hold; the setting alone never exposes
-    /// sensitive columns.
+    /// Both the report's store setting and the permission must hold; the setting alone never
+    /// exposes sensitive columns.
     /// </summary>
-    private async Task<bool> CanViewSensitiveDataAsync()
+    private async Task<bool> CanViewSensitiveDataAsync(int storeId)
     {
-        var settings = await _settingService.LoadSettingAsync<ReportBuilderSettings>(0);
+        var settings = await _settingService.LoadSettingAsync<ReportBuilderSettings>(storeId);
         return settings.AllowSensitiveColumns && await _permissionService.AuthorizeAsync("Misc.ReportBuilder.ViewSensitiveData");
     }
 
@@ -150,7 +150,7 @@ public class ReportBuilderController : BasePluginController
         // First throws when no registered export service matches the requested format.
         var exportService = _exportServices.First(service => service.Format == format);
         // The report runs under its own store's settings, not the admin's current scope.
-        var source = await _reportExecutionService.CreateExportSourceAsync(data, definition.StoreId, await CanViewSensitiveDataAsync());
+        var source = await _reportExecutionService.CreateExportSourceAsync(data, definition.StoreId, await CanViewSensitiveDataAsync(definition.StoreId));
         if (!source.Success)
         {
             foreach (var error in await _reportBuilderModelFactory.MapValidationErrorsAsync(source.Errors))

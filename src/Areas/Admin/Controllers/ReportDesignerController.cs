@@ -88,10 +88,11 @@ public class ReportDesignerController : BasePluginController
     /// <summary>
     /// Is the sensitive-columns setting enabled?
     /// </summary>
+    /// <param name="storeId">The store whose setting applies, or 0 for the shared one</param>
     /// <returns>True if the setting is enabled, otherwise false.</returns>
-    private async Task<bool> IsSensitiveColumnsEnabledAsync()
+    private async Task<bool> IsSensitiveColumnsEnabledAsync(int storeId = 0)
     {
-        var settings = await _settingService.LoadSettingAsync<ReportBuilderSettings>();
+        var settings = await _settingService.LoadSettingAsync<ReportBuilderSettings>(storeId);
 
         return settings.AllowSensitiveColumns;
     }
@@ -99,13 +100,14 @@ public class ReportDesignerController : BasePluginController
     /// <summary>
     /// Can the caller actually see sensitive data? This requires both the store setting AND the permission.
     /// </summary>
+    /// <param name="storeId">The report's store</param>
     /// <returns>True when the caller can see sensitive fields, otherwise false.</returns>
-    private async Task<bool> CanViewSensitiveDataAsync()
+    private async Task<bool> CanViewSensitiveDataAsync(int storeId)
     {
         // Both conditions are needed: the setting alone, or the permission alone, never unlocks
         // sensitive fields. The setting is checked first, so the permission is only queried when
         // the setting is on.
-        return await IsSensitiveColumnsEnabledAsync()
+        return await IsSensitiveColumnsEnabledAsync(storeId)
             && await _permissionService.AuthorizeAsync("Misc.ReportBuilder.ViewSensitiveData");
     }
 
@@ -271,7 +273,7 @@ public class ReportDesignerController : BasePluginController
 
         // Negative page indexes are clamped to 0. The preview runs what is posted, unsaved, and
         // includes sensitive fields only when both the setting and the permission allow it.
-        var result = await _reportExecutionService.ExecutePreviewAsync(definitionData, model.StoreId, await CanViewSensitiveDataAsync(), Math.Max(model.PageIndex, 0));
+        var result = await _reportExecutionService.ExecutePreviewAsync(definitionData, model.StoreId, await CanViewSensitiveDataAsync(model.StoreId), Math.Max(model.PageIndex, 0));
 
         var gridModel = await _reportBuilderModelFactory.PreparePreviewGridModelAsync(result);
 
@@ -331,7 +333,7 @@ public class ReportDesignerController : BasePluginController
             return SaveRedirectAfter(model);
         }
 
-        var source = await _reportExecutionService.CreateExportSourceAsync(definitionData, model.StoreId, await CanViewSensitiveDataAsync());
+        var source = await _reportExecutionService.CreateExportSourceAsync(definitionData, model.StoreId, await CanViewSensitiveDataAsync(model.StoreId));
         if (!source.Success)
         {
             foreach (var message in await _reportBuilderModelFactory.MapValidationErrorsAsync(source.Errors))

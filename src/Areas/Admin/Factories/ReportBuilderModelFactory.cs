@@ -486,7 +486,7 @@ public class ReportBuilderModelFactory(
                         : Convert.ToDecimal(value).ToString("N2", CultureInfo.CurrentCulture),
                     FieldFormat.DateTime when value is DateTime dateTime => await FormatDateAsync(dateTime),
                     FieldFormat.Boolean => value is true ? yesLabel : noLabel,
-                    FieldFormat.Enumeration => enumLabels[i].TryGetValue(Convert.ToInt64(value), out var label)
+                    FieldFormat.Enumeration => enumLabels.TryGetValue(i, out var labels) && labels.TryGetValue(Convert.ToInt64(value), out var label)
                         ? label
                         : value.ToString(),
                     _ => value.ToString()
