@@ -21,6 +21,8 @@ public sealed class AdminPageTests : IAsyncLifetime, IDisposable
 {
     private const string SalesDefinition = """{"DataSourceKey":"Sales","Columns":["order.number","line.quantity","order.createdOnUtc","order.status"],"Sorts":[{"FieldKey":"order.number"}]}""";
 
+    private const string SalesWithEmailDefinition = """{"DataSourceKey":"Sales","Columns":["order.number","line.quantity","order.createdOnUtc","order.status","customer.email"],"Sorts":[{"FieldKey":"order.number"}]}""";
+
     private readonly ShopFactory _factory = new();
     private HttpClient _client;
 
@@ -171,8 +173,7 @@ public sealed class AdminPageTests : IAsyncLifetime, IDisposable
         Assert.Single(errors.GetProperty("errors").EnumerateArray());
 
         await StoreOneWithoutSensitiveColumnsAsync();
-        var withEmail = SalesDefinition.Replace("\"order.status\"", "\"order.status\",\"customer.email\"");
-        var storeOne = await PostAsync("/Admin/ReportDesigner/Preview", new() { ["DefinitionJson"] = withEmail, ["StoreId"] = "1" });
+        var storeOne = await PostAsync("/Admin/ReportDesigner/Preview", new() { ["DefinitionJson"] = SalesWithEmailDefinition, ["StoreId"] = "1" });
         var storeOneColumns = JsonDocument.Parse(await storeOne.Content.ReadAsStringAsync()).RootElement.GetProperty("columns");
         Assert.Equal("[\"Order number\",\"Quantity\",\"Order date\",\"Order status\"]", storeOneColumns.GetRawText());
     }
@@ -239,7 +240,7 @@ public sealed class AdminPageTests : IAsyncLifetime, IDisposable
     public async Task An_own_report_exports_from_the_list_and_is_deleted_but_still_counts_for_the_trial()
     {
         await StoreOneWithoutSensitiveColumnsAsync();
-        var form = Designer("Mine", SalesDefinition.Replace("\"order.status\"", "\"order.status\",\"customer.email\""));
+        var form = Designer("Mine", SalesWithEmailDefinition);
         form["StoreId"] = "1";
         var saved = await PostAsync("/Admin/ReportDesigner/Edit", form);
         var id = int.Parse(saved.Headers.Location!.ToString().Split('/').Last());
