@@ -248,9 +248,9 @@ public class ReportBuilderPlugin : BasePlugin, IMiscPlugin
         // false, so a reinstall seeds templates again.
         await _settingService.SaveSettingAsync(new ReportBuilderSettings
         {
-            PreviewRowCap = 200,
-            ExportRowCap = 50000,
-            QueryTimeoutSeconds = 30,
+            PreviewRowCap = ReportBuilderDefaults.DefaultPreviewRowCap,
+            ExportRowCap = ReportBuilderDefaults.DefaultExportRowCap,
+            QueryTimeoutSeconds = ReportBuilderDefaults.DefaultQueryTimeoutSeconds,
             AllowSensitiveColumns = true,
             CsvUseBom = true,
             DeleteDataOnUninstall = false,

@@ -16,7 +16,7 @@ public class ReportDefinitionData
     /// Gets or sets the schema version of this payload; readers must honor the version
     /// stored with each definition, never just the highest version the plugin understands.
     /// </summary>
-    public int SchemaVersion { get; set; } = 1;
+    public int SchemaVersion { get; set; } = ReportBuilderDefaults.DefinitionSchemaVersion;
 
     /// <summary>
     /// Gets or sets the template key this report was cloned from, for provenance only.

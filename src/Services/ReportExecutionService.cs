@@ -75,11 +75,11 @@ public class ReportExecutionService : IReportExecutionService
         var settings = await _settingService.LoadSettingAsync<ReportBuilderSettings>(storeId);
         // Zero or negative settings fall back to the defaults: 200 preview rows, 50000 export
         // rows, 30 seconds.
-        var rowCap = settings.PreviewRowCap > 0 ? settings.PreviewRowCap : 200;
-        var exportCap = settings.ExportRowCap > 0 ? settings.ExportRowCap : 50000;
+        var rowCap = settings.PreviewRowCap > 0 ? settings.PreviewRowCap : ReportBuilderDefaults.DefaultPreviewRowCap;
+        var exportCap = settings.ExportRowCap > 0 ? settings.ExportRowCap : ReportBuilderDefaults.DefaultExportRowCap;
         var timeout = TimeSpan.FromSeconds(settings.QueryTimeoutSeconds > 0
             ? settings.QueryTimeoutSeconds
-            : 30);
+            : ReportBuilderDefaults.DefaultQueryTimeoutSeconds);
 
         return (rowCap, exportCap, timeout);
     }
@@ -181,7 +181,7 @@ public class ReportExecutionService : IReportExecutionService
         TimeSpan timeout,
         [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        const int sliceSize = 1000;
+        const int sliceSize = ReportBuilderDefaults.ExportBatchSize;
         var emitted = 0;
 
         while (emitted < rowCap)

@@ -23,7 +23,7 @@ public class ReportQueryBuilder : IReportQueryBuilder
             return result;
         }
 
-        if (definition.SchemaVersion > 1)
+        if (definition.SchemaVersion > ReportBuilderDefaults.DefinitionSchemaVersion)
         {
             result.Errors.Add(new ReportValidationError("UnsupportedSchemaVersion", ""));
             return result;
@@ -319,7 +319,7 @@ public class ReportQueryBuilder : IReportQueryBuilder
         return filterOperator switch
         {
             FilterOperator.Between => (2, 2),
-            FilterOperator.In => (1, 200),
+            FilterOperator.In => (1, ReportBuilderDefaults.MaxInFilterValues),
             FilterOperator.IsNull => (0, 0),
             _ => (1, 1)
         };

@@ -241,8 +241,7 @@ public class ReportBuilderModelFactory(
                 fields));
         }
      
-        // 200 is serialized as the catalog's maxInValues.
-        var root = new CatalogRoot(200, sources);
+        var root = new CatalogRoot(ReportBuilderDefaults.MaxInFilterValues, sources);
 
         return JsonSerializer.Serialize(root, _catalogJsonOptions);
     }
