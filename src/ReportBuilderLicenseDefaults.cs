@@ -21,13 +21,13 @@ namespace Nop.Plugin.Misc.ReportBuilder
         /// <summary>NopCommerce memory-cache key for the resolved status.</summary>
         public const string LicenseStatusCacheKey = "Nop.plugin.misc.reportbuilder.license.status";
 
-        /// <summary>Schema prefix of a server-signed online validation response (phase 3).</summary>
+        /// <summary>Schema prefix of a server-signed online validation response.</summary>
         public const string ValidationResponsePrefix = "LSVR1";
 
-        /// <summary>Schema prefix of an outbound online validation request (phase 3).</summary>
+        /// <summary>Schema prefix of an outbound online validation request.</summary>
         public const string ValidationRequestSchema = "LSVQ1";
 
-        /// <summary>License Server validate endpoint (phase 3).</summary>
+        /// <summary>License Server validate endpoint.</summary>
         public const string LicenseServerValidateUrl = "https://licenses.example/Plugins/LicenseServer/Validate";
 
         /// <summary>A signed online verdict may overrule the local key only while it is at most this old.</summary>

@@ -2,8 +2,8 @@ namespace Nop.Plugin.Misc.ReportBuilder.Licensing;
 
 /// <summary>
 /// The result of one heartbeat round, as persisted by
-/// <see cref="ILicenseHeartbeatService"/> for the configuration UI ("last checked" line, spec
-/// §5.3.3 §2). Holds only display-safe diagnostics — never the license key or install id.
+/// <see cref="ILicenseHeartbeatService"/> for the configuration UI ("last checked" line).
+/// Holds only display-safe diagnostics — never the license key or install id.
 /// </summary>
 public sealed record LicenseHeartbeatOutcome
 {

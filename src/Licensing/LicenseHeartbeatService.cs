@@ -10,7 +10,7 @@ namespace Nop.Plugin.Misc.ReportBuilder.Licensing
 {
     /// <summary>
     /// Performs one online validation attempt against the license server and
-    /// persists the signed verdict envelope (phase 3). Shared by the scheduled
+    /// persists the signed verdict envelope. Shared by the scheduled
     /// heartbeat task and the interactive "re-verify now" admin button.
     ///
     /// Hard invariants:

@@ -3,7 +3,7 @@ using FluentValidation.Results;
 namespace Nop.Plugin.Misc.ReportBuilder.Services;
 
 /// <summary>
-/// Load-scope validation for reports (sections 5.2.01-5.2.07 of the design spec): structural well-formedness,
+/// Load-scope validation for reports: structural well-formedness,
 /// license limits, per-data-source support, column/filter references, and output parameter validity. Errors are
 /// keyed by the offending location (<c>ReportValidationError.FieldKey</c>) so the editor can highlight the matching element.
 /// Save is blocked while any errors exist; warnings (e.g. an expired license) never block.
@@ -20,7 +20,7 @@ public interface IReportValidationService
 
 /// <summary>
 /// One machine-readable, locatable defect in a report definition. <see cref="Code"/> is the stable
-/// cross-process token (<c>LicenseError.Code</c> pattern, spec section 5.2.08) persisted in
+/// cross-process token (<c>LicenseError.Code</c> pattern) persisted in
 /// <c>ReportDefinition.LastValidationErrorsJson</c>; <see cref="FieldKey"/> points at the offending element
 /// (e.g. <c>filter:a1b2c3d4</c> or <c>section:main:1</c>) and is resolved to human-readable text at render time
 /// from the current locale and current entity names.

@@ -13,7 +13,7 @@ namespace Nop.Plugin.Misc.ReportBuilder.Services.Export;
 /// per row, with RFC 4180 quoting. Cells hold the same shaped scalars and end up formatted the same way as the HTML
 /// grid/print view (shared <see cref="ReportExportServiceBase"/> conventions): date-times converted to the viewing
 /// user's time, booleans and enumerations translated. The output is byte-for-byte deterministic for a given report,
-/// filters and user timezone (spec item 5.3.1 §10).
+/// filters and user timezone.
 /// </summary>
 public class ReportCsvService : ReportExportServiceBase, IReportExportService
 {

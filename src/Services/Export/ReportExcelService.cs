@@ -12,7 +12,7 @@ namespace Nop.Plugin.Misc.ReportBuilder.Services.Export;
 /// headings, data cells typed so Excel sorts/sums/formats them natively (numbers as numbers, date-times as real date
 /// cells converted to the viewing user's timezone, booleans and enumerations as translated text), fixed number
 /// formats per column, and a single AutoFit pass over a sampled row window at the end. Equally deterministic for a
-/// given report, filters and user timezone (spec item 5.3.1 §10).
+/// given report, filters and user timezone.
 /// </summary>
 public class ReportExcelService : ReportExportServiceBase, IReportExportService
 {

@@ -6,7 +6,7 @@ namespace Nop.Plugin.Misc.ReportBuilder.Services.Export;
 
 /// <summary>
 /// Shared header/conversion plumbing for the CSV and Excel export implementations: resolving column headers through
-/// the export author's current locale (spec 5.3.1 §10.3), labelling enumeration values, and converting UTC
+/// the export author's current locale, labelling enumeration values, and converting UTC
 /// date-times to the viewing user's timezone (the same <see cref="IDateTimeHelper"/> pass the grid runs, so exported
 /// timestamps match the on-screen ones).
 /// </summary>

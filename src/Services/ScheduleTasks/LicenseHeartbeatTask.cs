@@ -3,7 +3,7 @@ using Nop.Plugin.Misc.ReportBuilder.Licensing;
 namespace Nop.Plugin.Misc.ReportBuilder.Services.ScheduleTasks;
 
 /// <summary>
-/// Keeps the corporate license fresh with a heartbeat (spec section 5.3.3 §4). Each run hands over to
+/// Keeps the corporate license fresh with a heartbeat. Each run hands over to
 /// <see cref="ILicenseHeartbeatService"/>, which decides whether a round is due.
 /// </summary>
 public class LicenseHeartbeatTask : Nop.Services.ScheduleTasks.IScheduleTask
