@@ -320,7 +320,7 @@ public class ReportDesignerController : BasePluginController
                 _notificationService.WarningNotification(
                     await _localizationService.GetResourceAsync(Resource("Templates.ExportLocked")));
 
-                return SaveRedirectAfter(model);
+                return RedirectAfterFailure(model);
             }
         }
 
@@ -330,7 +330,7 @@ public class ReportDesignerController : BasePluginController
             _notificationService.ErrorNotification(
                 await _localizationService.GetResourceAsync(Resource("Export.Failed")));
 
-            return SaveRedirectAfter(model);
+            return RedirectAfterFailure(model);
         }
 
         var source = await _reportExecutionService.CreateExportSourceAsync(definitionData, model.StoreId, await CanViewSensitiveDataAsync(model.StoreId));
@@ -341,7 +341,7 @@ public class ReportDesignerController : BasePluginController
                 _notificationService.ErrorNotification(message);
             }
 
-            return SaveRedirectAfter(model);
+            return RedirectAfterFailure(model);
         }
 
         var bytes = await exportService.ExportAsync(source, model.StoreId);
@@ -356,10 +356,10 @@ public class ReportDesignerController : BasePluginController
         return File(bytes, exportService.ContentType, BuildFileName(model.Name, exportService.FileExtension));
 
         // Failures return to the editor when a saved id was posted, and to the list otherwise.
-        RedirectToActionResult SaveRedirectAfter(ReportExportRequestModel m)
+        RedirectToActionResult RedirectAfterFailure(ReportExportRequestModel request)
         {
-            return m.Id > 0
-                ? RedirectToAction("Edit", new { id = m.Id })
+            return request.Id > 0
+                ? RedirectToAction("Edit", new { id = request.Id })
                 : RedirectToAction("List", "ReportBuilder");
         }
     }
