@@ -29,8 +29,8 @@ public class InventoryByWarehouseDataSource : IReportDataSource
     #region Fields
 
     /// <summary>
-    /// Only the injected repositories are shown here; the fields below read rows through
-    /// InventoryReportRow rather than these entities.
+    /// The query joins these repositories; the fields below read rows through InventoryReportRow
+    /// rather than these entities.
     /// </summary>
     private readonly IRepository<Nop.Core.Domain.Catalog.Product> _productRepository;
     private readonly IRepository<Nop.Core.Domain.Catalog.ProductWarehouseInventory> _inventoryRepository;

@@ -1,7 +1,7 @@
 namespace Nop.Plugin.Misc.ReportBuilder.DataSources.Rows;
 
 /// <summary>
-/// Row shape for customer reports; no customer data source is shown here that fills it.
+/// Row shape for customer reports, filled by CustomersDataSource.
 /// </summary>
 public class CustomerReportRow : IReportRow
 {
